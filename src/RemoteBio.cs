@@ -119,12 +119,15 @@ namespace RemoteBio
 
             // Get the base location of the executable
             string executableLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            // The certificate file must sit next to the executable even when useWSS is not "1",
-            // because it is loaded in every case. A missing file or wrong password throws here,
-            // outside the try block, so the service never starts listening.
-            wssv.SslConfiguration.ServerCertificate = new X509Certificate2(executableLocation + "\\localhost.pfx", "<PFX_PASSWORD>");
-            // When secure, clients that cannot negotiate TLS 1.2 are refused.
-            wssv.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+            // The certificate file must sit next to the executable when useWSS is "1", because it
+            // is loaded only then. A missing file or wrong password throws here, outside the try
+            // block, so the service never starts listening.
+            if (isSecure)
+            {
+                wssv.SslConfiguration.ServerCertificate = new X509Certificate2(executableLocation + "\\localhost.pfx", "<PFX_PASSWORD>");
+                // When secure, clients that cannot negotiate TLS 1.2 are refused.
+                wssv.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+            }
             // Browsers connect to port 8181 at path /plugin, and each connection gets its own
             // RemoteBioWebSocket session.
             wssv.AddWebSocketService<RemoteBioWebSocket>("/plugin");

@@ -330,7 +330,24 @@ namespace RemoteBio
             }
             else if (e.Data == "isdevicepresent")
             {
-
+                // tenta os leitores na ordem da captura; o primeiro que abrir e parado
+                Boolean present = false;
+                foreach (CaptureDevice device in new CaptureDevice[] { driverBriledexBioInstalado ? captureDeviceBriledexBio : null, driverFutronicInstalado ? captureDeviceFutronic : null, driverZkInstalado ? captureDeviceZk : null })
+                {
+                    try
+                    {
+                        if (!present && device != null && device.Start(false))
+                        {
+                            device.Stop();
+                            present = true;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogFile.Error(ex, "Error to connect to device.");
+                    }
+                }
+                Send(present ? "true" : "false");
             }
             else if (e.Data == "info_idbio")
             {

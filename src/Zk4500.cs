@@ -139,6 +139,20 @@ namespace RemoteBio
             }
         }
 
+        protected override bool DeviceStart()
+        {
+            LogFile.Info("DeviceStart");
+            // The engine does not start when no reader is connected.
+            if (fp.InitEngine() != 0)
+            {
+                return false;
+            }
+            // Hooked once, though the device is started for every capture.
+            ((IZKFPEngXEvents_Event)fp).OnImageReceived -= LocalOnImageReceived;
+            ((IZKFPEngXEvents_Event)fp).OnImageReceived += LocalOnImageReceived;
+            return true;
+        }
+
         protected override bool DeviceStop()
         {
             LogFile.Info("DeviceStop");
