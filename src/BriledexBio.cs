@@ -8,12 +8,10 @@ namespace RemoteBio
     /// </summary>
     internal class BriledexBio : CaptureDevice
     {
-        private readonly BioReader reader;
-
         public BriledexBio()
         {
             // Throws when the SDK can't be loaded: the driver is not installed.
-            reader = new BioReader();
+            LogFile.Info("BrileDex Bio SDK " + BioReader.Version);
         }
 
         /// <summary>
@@ -21,12 +19,12 @@ namespace RemoteBio
         /// </summary>
         protected override bool DeviceStart()
         {
-            return reader.Open();
+            return BioReader.Open();
         }
 
         protected override bool DeviceStop()
         {
-            reader.Close();
+            BioReader.Close();
             return true;
         }
 
@@ -37,7 +35,7 @@ namespace RemoteBio
 
         protected override void GetImage(out int Width, out int Height, out byte[] Img)
         {
-            if (!reader.CaptureImage(out Img, out Width, out Height))
+            if (!BioReader.CaptureImage(out Img, out Width, out Height))
             {
                 Img = null;
             }
@@ -50,12 +48,12 @@ namespace RemoteBio
 
         public override void GetTemplate(out string outTemplate, out byte[] outImage, out int outWidth, out int outHeight, out int outQuality)
         {
-            reader.CaptureTemplate(out outTemplate, out outImage, out outWidth, out outHeight, out outQuality);
+            BioReader.CaptureTemplate(out outTemplate, out outImage, out outWidth, out outHeight, out outQuality);
         }
 
         public override void MergeTemplates(string temp1, string temp2, string temp3, out string outTemplate, out int score)
         {
-            reader.MergeTemplates(temp1, temp2, temp3, out outTemplate, out score);
+            BioReader.MergeTemplates(temp1, temp2, temp3, out outTemplate, out score);
         }
 
         /// <summary>
@@ -65,7 +63,7 @@ namespace RemoteBio
         {
             string firmware, serialNumber, model;
             info = "";
-            if (!reader.GetDeviceInfo(out firmware, out serialNumber, out model))
+            if (!BioReader.GetDeviceInfo(out firmware, out serialNumber, out model))
             {
                 return false;
             }
@@ -78,7 +76,7 @@ namespace RemoteBio
         /// </summary>
         public bool FinishiDBio(string serialNumber, string finishedAt)
         {
-            return reader.WriteSerialNumber(serialNumber, finishedAt);
+            return BioReader.WriteSerialNumber(serialNumber, finishedAt);
         }
 
         /// <summary>
@@ -86,7 +84,7 @@ namespace RemoteBio
         /// </summary>
         public bool CalibrateiDBio(int min, int max, int spoofNorm, int spoofConfidence)
         {
-            return reader.Calibrate(min, max, spoofNorm, spoofConfidence);
+            return BioReader.Calibrate(min, max, spoofNorm, spoofConfidence);
         }
 
         /// <summary>
@@ -94,7 +92,7 @@ namespace RemoteBio
         /// </summary>
         public void GetAdjustedImage(out int width, out int height, out byte[] content)
         {
-            reader.CaptureAdjustedImage(out content, out width, out height);
+            BioReader.CaptureAdjustedImage(out content, out width, out height);
         }
     }
 }

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Stubs
 {
-    internal static class StandInImage
+    public static class StandInImage
     {
         /// <summary>
         /// The grey pixels, row by row, of the PGM file that the variable names; null when it is

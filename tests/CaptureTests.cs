@@ -64,17 +64,6 @@ namespace RemoteBio.Tests
             }
         }
 
-        [Fact]
-        public void GetFingerprintSync_Futronic_SendsTheImageUncropped()
-        {
-            using (new Service("0", "FUTRONIC_FINGER=" + Ridges.File))
-            using (Client client = new Client())
-            {
-                client.Socket.Send("getfingerprintsync");
-                Assert.Equal(Ridges.Packet(), client.Next().RawData);
-            }
-        }
-
         [Theory]
         [InlineData("ZK4500_FINGER")]
         [InlineData("FUTRONIC_FINGER")]

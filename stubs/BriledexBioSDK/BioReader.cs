@@ -8,18 +8,23 @@ using Stubs;
 
 namespace BriledexBioSDK
 {
-    public class BioReader
+    public static class BioReader
     {
         public const string Firmware = "1.0.0";
 
         public const string Model = "BriledexBio";
+
+        public static string Version
+        {
+            get { return typeof(BioReader).Assembly.GetName().Version.ToString(); }
+        }
 
         /// <summary>
         /// The template's grid: one mean grey level for each of Cells x Cells parts of the image.
         /// </summary>
         private const int Cells = 16;
 
-        private static readonly object reader = new object();
+        private static readonly object device = new object();
 
         private static byte[] finger;
 
@@ -31,26 +36,26 @@ namespace BriledexBioSDK
 
         private static int calibrationMin = 0, calibrationMax = 255, spoofNorm, spoofConfidence;
 
-        public bool Open()
+        public static bool Open()
         {
-            lock (reader)
+            lock (device)
             {
                 finger = StandInImage.Read("BRILEDEXBIO_FINGER", out fingerWidth, out fingerHeight);
                 return finger != null;
             }
         }
 
-        public void Close()
+        public static void Close()
         {
-            lock (reader)
+            lock (device)
                 finger = null;
         }
 
-        public bool CaptureImage(out byte[] image, out int width, out int height)
+        public static bool CaptureImage(out byte[] image, out int width, out int height)
         {
             // A capture takes about as long as the reader's exposure.
             Thread.Sleep(100);
-            lock (reader)
+            lock (device)
             {
                 image = finger == null ? null : (byte[])finger.Clone();
                 width = image == null ? 0 : fingerWidth;
@@ -59,7 +64,7 @@ namespace BriledexBioSDK
             }
         }
 
-        public bool CaptureTemplate(out string template, out byte[] image, out int width, out int height, out int quality)
+        public static bool CaptureTemplate(out string template, out byte[] image, out int width, out int height, out int quality)
         {
             template = "";
             quality = 0;
@@ -95,7 +100,7 @@ namespace BriledexBioSDK
         /// <summary>
         /// Merges three templates of a finger into their mean; the score, 0 to 100, tells how alike they are.
         /// </summary>
-        public bool MergeTemplates(string template1, string template2, string template3, out string template, out int score)
+        public static bool MergeTemplates(string template1, string template2, string template3, out string template, out int score)
         {
             template = "";
             score = 0;
@@ -127,9 +132,9 @@ namespace BriledexBioSDK
             return true;
         }
 
-        public bool GetDeviceInfo(out string firmware, out string serial, out string model)
+        public static bool GetDeviceInfo(out string firmware, out string serial, out string model)
         {
-            lock (reader)
+            lock (device)
             {
                 firmware = Firmware;
                 serial = serialNumber;
@@ -138,9 +143,9 @@ namespace BriledexBioSDK
             }
         }
 
-        public bool WriteSerialNumber(string serial, string date)
+        public static bool WriteSerialNumber(string serial, string date)
         {
-            lock (reader)
+            lock (device)
             {
                 if (finger == null)
                     return false;
@@ -154,9 +159,9 @@ namespace BriledexBioSDK
         /// Stores the grey levels that the adjusted image stretches to 0..255, and the spoof
         /// detection's settings. The reader takes levels of 0 to 255, min below max.
         /// </summary>
-        public bool Calibrate(int min, int max, int norm, int confidence)
+        public static bool Calibrate(int min, int max, int norm, int confidence)
         {
-            lock (reader)
+            lock (device)
             {
                 if (finger == null || min < 0 || max > 255 || min >= max)
                     return false;
@@ -168,11 +173,11 @@ namespace BriledexBioSDK
             }
         }
 
-        public bool CaptureAdjustedImage(out byte[] image, out int width, out int height)
+        public static bool CaptureAdjustedImage(out byte[] image, out int width, out int height)
         {
             if (!CaptureImage(out image, out width, out height))
                 return false;
-            lock (reader)
+            lock (device)
                 for (int i = 0; i < image.Length; i++)
                     image[i] = (byte)Math.Max(0, Math.Min(255, (image[i] - calibrationMin) * 255 / (calibrationMax - calibrationMin)));
             return true;
