@@ -88,9 +88,9 @@ namespace RemoteBio.Tests
             using (Client client = new Client())
             {
                 Assert.Equal("OK", client.Ask("calibrate_sensor 50 200 10 20"));
-                client.Socket.Send("get_adjusted_fingerprint");
+                client.Send("get_adjusted_fingerprint");
                 byte[] adjusted = Ridges.Pixels.Select(v => (byte)Math.Max(0, Math.Min(255, (v - 50) * 255 / 150))).ToArray();
-                Assert.Equal(Finger.Packet(Ridges.Width, Ridges.Height, adjusted), client.Next().RawData);
+                Assert.Equal(Finger.Packet(Ridges.Width, Ridges.Height, adjusted), client.Next());
             }
         }
 

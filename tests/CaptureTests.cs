@@ -32,9 +32,9 @@ namespace RemoteBio.Tests
             using (new Service("0", "ZK4500_FINGER=" + Ridges.File))
             using (Client client = new Client())
             {
-                client.Socket.Send("getfingerprint");
+                client.Send("getfingerprint");
                 for (int i = 0; i < 3; i++)
-                    Assert.Equal(ZkCroppedPacket(Ridges), client.Next().RawData);
+                    Assert.Equal(ZkCroppedPacket(Ridges), client.Next());
                 Assert.True(client.Closed.WaitOne(5000));
             }
         }
@@ -45,8 +45,8 @@ namespace RemoteBio.Tests
             using (new Service("0", "ZK4500_FINGER=" + Ridges.File))
             using (Client client = new Client())
             {
-                client.Socket.Send("getfingerprintsync");
-                Assert.Equal(ZkCroppedPacket(Ridges), client.Next().RawData);
+                client.Send("getfingerprintsync");
+                Assert.Equal(ZkCroppedPacket(Ridges), client.Next());
                 Assert.StartsWith("RemoteBioV2: ", client.Ask("info"));
             }
         }
@@ -59,8 +59,8 @@ namespace RemoteBio.Tests
             using (new Service("0", reader + "=" + Ridges.File))
             using (Client client = new Client())
             {
-                client.Socket.Send("getfingerprintsyncfull");
-                Assert.Equal(Ridges.Packet(), client.Next().RawData);
+                client.Send("getfingerprintsyncfull");
+                Assert.Equal(Ridges.Packet(), client.Next());
             }
         }
 
@@ -73,7 +73,7 @@ namespace RemoteBio.Tests
             using (new Service("0", reader + "=" + Flat.File))
             using (Client client = new Client())
             {
-                client.Socket.Send("getfingerprintsyncfull");
+                client.Send("getfingerprintsyncfull");
                 Assert.Null(client.Next(3000));
             }
         }
@@ -91,8 +91,8 @@ namespace RemoteBio.Tests
             using (new Service("0", connected))
             using (Client client = new Client())
             {
-                client.Socket.Send("getfingerprintsync");
-                Assert.Equal((briledexBioConnected ? briledexBio : futronic).Packet(), client.Next().RawData);
+                client.Send("getfingerprintsync");
+                Assert.Equal((briledexBioConnected ? briledexBio : futronic).Packet(), client.Next());
             }
         }
 
@@ -102,7 +102,7 @@ namespace RemoteBio.Tests
             using (new Service())
             using (Client client = new Client())
             {
-                client.Socket.Send("getfingerprintsyncfull");
+                client.Send("getfingerprintsyncfull");
                 Assert.StartsWith("RemoteBioV2: ", client.Ask("info"));
             }
         }
@@ -119,7 +119,7 @@ namespace RemoteBio.Tests
                 {
                     Assert.True(older.Closed.WaitOne(5000));
                     Assert.StartsWith("RemoteBioV2: ", newer.Ask("info"));
-                    newer.Socket.Send("close");
+                    newer.Send("close");
                     Assert.True(newer.Closed.WaitOne(5000));
                 }
             }

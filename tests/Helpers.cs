@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using WebSocketSharp;
+using System.Net.WebSockets;
 using Xunit;
 
 // Every test starts the service on port 8181.
@@ -95,41 +95,66 @@ namespace RemoteBio.Tests
     /// </summary>
     sealed class Client : IDisposable
     {
-        public readonly WebSocket Socket;
+        private readonly ClientWebSocket socket = new ClientWebSocket();
 
-        private readonly BlockingCollection<MessageEventArgs> messages = new BlockingCollection<MessageEventArgs>();
+        private readonly BlockingCollection<byte[]> messages = new BlockingCollection<byte[]>();
 
         public readonly ManualResetEvent Closed = new ManualResetEvent(false);
 
-        public Client(string url = "ws://localhost:8181/plugin", Action<WebSocket> configure = null)
+        public Client()
         {
-            Socket = new WebSocket(url);
-            Socket.OnMessage += (sender, e) => messages.Add(e);
-            Socket.OnClose += (sender, e) => Closed.Set();
-            if (configure != null)
-                configure(Socket);
-            Socket.Connect();
-            Assert.Equal(WebSocketState.Open, Socket.ReadyState);
+            socket.ConnectAsync(new Uri("ws://localhost:8181/plugin"), CancellationToken.None).Wait();
+            new Thread(Receive) { IsBackground = true }.Start();
+        }
+
+        private void Receive()
+        {
+            byte[] buffer = new byte[65536];
+            MemoryStream message = new MemoryStream();
+            try
+            {
+                while (true)
+                {
+                    WebSocketReceiveResult result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result;
+                    if (result.MessageType == WebSocketMessageType.Close)
+                        break;
+                    message.Write(buffer, 0, result.Count);
+                    if (result.EndOfMessage)
+                    {
+                        messages.Add(message.ToArray());
+                        message.SetLength(0);
+                    }
+                }
+            }
+            catch (AggregateException)
+            {
+            }
+            Closed.Set();
+        }
+
+        public void Send(string command)
+        {
+            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(command)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
         }
 
         /// <summary>
         /// The next message, or null when none comes in time.
         /// </summary>
-        public MessageEventArgs Next(int milliseconds = 15000)
+        public byte[] Next(int milliseconds = 15000)
         {
-            MessageEventArgs message;
+            byte[] message;
             return messages.TryTake(out message, milliseconds) ? message : null;
         }
 
         public string Ask(string command)
         {
-            Socket.Send(command);
-            return Next().Data;
+            Send(command);
+            return Encoding.UTF8.GetString(Next());
         }
 
         public void Dispose()
         {
-            Socket.Close();
+            socket.Dispose();
         }
     }
 

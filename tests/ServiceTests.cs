@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using WebSocketSharp;
 using Xunit;
 
 namespace RemoteBio.Tests
@@ -58,28 +60,30 @@ namespace RemoteBio.Tests
         public void StartWithWss_ServesTls12WithLocalhostCertificateChainedToCa()
         {
             X509Certificate2 served = null;
-            X509Certificate2 root = null;
+            X509Chain chain = new X509Chain();
+            chain.ChainPolicy.ExtraStore.Add(CA);
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+            BlockingCollection<string> answers = new BlockingCollection<string>();
+
             using (new Service("1"))
-            using (Client client = new Client("wss://localhost:8181/plugin", socket =>
+            using (WebSocket socket = new WebSocket("wss://localhost:8181/plugin"))
             {
                 socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-                socket.SslConfiguration.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                socket.SslConfiguration.ServerCertificateValidationCallback = (sender, certificate, unused, errors) =>
                 {
                     served = new X509Certificate2(certificate);
-                    X509Chain ours = new X509Chain();
-                    ours.ChainPolicy.ExtraStore.Add(CA);
-                    ours.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                    ours.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
-                    ours.Build(served);
-                    root = ours.ChainElements[ours.ChainElements.Count - 1].Certificate;
-                    return true;
+                    return chain.Build(served);
                 };
-            }))
-            {
-                Assert.StartsWith("RemoteBioV2: ", client.Ask("info"));
-                Assert.Equal("CN=localhost", served.Subject);
-                Assert.Equal(CA.Thumbprint, root.Thumbprint);
+                socket.OnMessage += (sender, e) => answers.Add(e.Data);
+                socket.Connect();
+                socket.Send("info");
+                string answer;
+                Assert.True(answers.TryTake(out answer, 15000));
+                Assert.StartsWith("RemoteBioV2: ", answer);
             }
+            Assert.Equal("CN=localhost", served.Subject);
+            Assert.Equal(CA.Thumbprint, chain.ChainElements[chain.ChainElements.Count - 1].Certificate.Thumbprint);
         }
 
         [Fact]
