@@ -95,11 +95,19 @@ namespace RemoteBio
                         continue;
                     }
                 }
-                int width, height;
-                byte[] img;
-                GetImage(out width, out height, out img);
-                ReceiveImage(width, height, img);
+                ReadFrame();
             }
+        }
+
+        /// <summary>
+        /// Reads one frame through GetImage and hands it over.
+        /// </summary>
+        protected void ReadFrame()
+        {
+            int width, height;
+            byte[] img;
+            GetImage(out width, out height, out img);
+            ReceiveImage(width, height, img);
         }
 
         /// <summary>

@@ -31,14 +31,9 @@ namespace RemoteBio
         /// </summary>
         public static bool CheckInstalledCA()
         {
-            X509Store store = OpenRootStore(OpenFlags.ReadOnly);
-            try
+            using (X509Store store = OpenRootStore(OpenFlags.ReadOnly))
             {
                 return store.Certificates.Find(X509FindType.FindByThumbprint, LoadCA().Thumbprint, false).Count > 0;
-            }
-            finally
-            {
-                store.Close();
             }
         }
 
@@ -47,14 +42,9 @@ namespace RemoteBio
         /// </summary>
         public static void InstallCAPublic()
         {
-            X509Store store = OpenRootStore(OpenFlags.ReadWrite);
-            try
+            using (X509Store store = OpenRootStore(OpenFlags.ReadWrite))
             {
                 store.Add(LoadCA());
-            }
-            finally
-            {
-                store.Close();
             }
         }
 

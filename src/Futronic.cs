@@ -60,10 +60,7 @@ namespace RemoteBio
 
         protected override bool GetImages()
         {
-            int width, height;
-            byte[] img;
-            GetImage(out width, out height, out img);
-            ReceiveImage(width, height, img);
+            ReadFrame();
             return true;
         }
 

@@ -330,16 +330,17 @@ namespace RemoteBio
             }
             else if (e.Data == "isdevicepresent")
             {
-                // tenta os leitores na ordem da captura; o primeiro que abrir e parado
+                // tenta os leitores na ordem da captura; o primeiro que abrir e parado e basta
                 Boolean present = false;
                 foreach (CaptureDevice device in new CaptureDevice[] { driverBriledexBioInstalado ? captureDeviceBriledexBio : null, driverFutronicInstalado ? captureDeviceFutronic : null, driverZkInstalado ? captureDeviceZk : null })
                 {
                     try
                     {
-                        if (!present && device != null && device.Start(false))
+                        if (device != null && device.Start(false))
                         {
                             device.Stop();
                             present = true;
+                            break;
                         }
                     }
                     catch (Exception ex)
