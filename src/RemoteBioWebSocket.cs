@@ -275,26 +275,35 @@ namespace RemoteBio
                 {
                     if (e.Data == "get_template")
                     {
-                        string template;
-                        byte[] imageBits;
-                        int width;
-                        int height;
-                        int quality;
-                        captureDevice.GetTemplate(out template, out imageBits, out width, out height, out quality);
-                        CaptureDevice.FingerprintImage fpi = new CaptureDevice.FingerprintImage();
-                        fpi.Width = width;
-                        fpi.Height = height;
-                        fpi.Img = imageBits;
-                        fpi.CalcVar = 0;
-                        ObjTemplates obj = new ObjTemplates();
-                        obj.mergetemplate = false;
-                        obj.template = template;
-                        obj.digital = FingerprintToPacket(fpi);
-                        obj.width = width;
-                        obj.height = height;
-                        obj.quality = quality;
-                        Send(Newtonsoft.Json.JsonConvert.SerializeObject(obj));
-                        captureDevice.Stop();
+                        try
+                        {
+                            string template;
+                            byte[] imageBits;
+                            int width;
+                            int height;
+                            int quality;
+                            captureDevice.GetTemplate(out template, out imageBits, out width, out height, out quality);
+                            CaptureDevice.FingerprintImage fpi = new CaptureDevice.FingerprintImage();
+                            fpi.Width = width;
+                            fpi.Height = height;
+                            fpi.Img = imageBits;
+                            fpi.CalcVar = 0;
+                            ObjTemplates obj = new ObjTemplates();
+                            obj.mergetemplate = false;
+                            obj.template = template;
+                            obj.digital = FingerprintToPacket(fpi);
+                            obj.width = width;
+                            obj.height = height;
+                            obj.quality = quality;
+                            Send(Newtonsoft.Json.JsonConvert.SerializeObject(obj));
+                            captureDevice.Stop();
+                        }
+                        catch (Exception such)
+                        {
+                            LogFile.Error(such, "Error: ");
+                            captureDevice.Stop();
+                            Sessions.CloseSession(ID);
+                        }
                     }
                     if (e.Data.StartsWith("merge_templates"))
                     {
@@ -369,10 +378,12 @@ namespace RemoteBio
                 string info;
                 if (!cdevice.DeviceInfo(out info))
                 {
+                    cdevice.Stop();
                     Send("error: "+"Falhar ao obter informações do iDBio");
                     return;
                 }
 
+                cdevice.Stop();
                 Send("version: " + info);
                 return;
             }
@@ -424,9 +435,11 @@ namespace RemoteBio
 
                 if (!cdevice.FinishiDBio(serialNumber, paramsArray[2]))
                 {
+                    cdevice.Stop();
                     Send("Falhar ao finalizar iDBio");
                     return;
                 }
+                cdevice.Stop();
                 Send("OK");
                 return;
             }
@@ -449,6 +462,7 @@ namespace RemoteBio
                 string info;
                 if (!cdevice.DeviceInfo(out info))
                 {
+                    cdevice.Stop();
                     Send("error: Falhar ao obter informações do iDBio");
                     return;
                 }
@@ -457,6 +471,7 @@ namespace RemoteBio
                 byte[] content;
 
                 cdevice.GetAdjustedImage(out width, out height, out content);
+                cdevice.Stop();
 
                 CaptureDevice.FingerprintImage image = new CaptureDevice.FingerprintImage
                 {
@@ -514,9 +529,11 @@ namespace RemoteBio
 
                 if (!cdevice.CalibrateiDBio(min, max, spoofNorm, spoofConfidence))
                 {
+                    cdevice.Stop();
                     Send("Falhar ao Calibrar iDBio");
                     return;
                 }
+                cdevice.Stop();
 
                 Send("OK");
                 return;

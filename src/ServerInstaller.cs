@@ -36,33 +36,35 @@ namespace RemoteBio
                 path += "\\v4.0.30319\\InstallUtil.exe";
 
                 //Execução
-                Process process = new Process();
-                process.StartInfo.CreateNoWindow = true;
-                process.StartInfo.UseShellExecute = false;
-                process.StartInfo.RedirectStandardOutput = true;
-                process.StartInfo.FileName = path;
-                if (lInstall) process.StartInfo.Arguments = "\"" + Assembly.GetExecutingAssembly().Location + "\"";
-                else process.StartInfo.Arguments = "/u \"" + Assembly.GetExecutingAssembly().Location + "\"";
-                process.Start();
-
-                //Saída da Execução
-                process.WaitForExit(10000);
-                var output = process.StandardOutput.ReadToEnd();
-
-                // Log
-                if (lInstall)
+                using (Process process = new Process())
                 {
-                    if (process.ExitCode == 0)
-                        Logger.AddLog("Serviço Instalado\r\n" + output, EventLogEntryType.SuccessAudit, false);
+                    process.StartInfo.CreateNoWindow = true;
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.RedirectStandardOutput = true;
+                    process.StartInfo.FileName = path;
+                    if (lInstall) process.StartInfo.Arguments = "\"" + Assembly.GetExecutingAssembly().Location + "\"";
+                    else process.StartInfo.Arguments = "/u \"" + Assembly.GetExecutingAssembly().Location + "\"";
+                    process.Start();
+
+                    //Saída da Execução
+                    var output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit(10000);
+
+                    // Log
+                    if (lInstall)
+                    {
+                        if (process.ExitCode == 0)
+                            Logger.AddLog("Serviço Instalado\r\n" + output, EventLogEntryType.SuccessAudit, false);
+                        else
+                            Logger.AddLog("Erro ao Instalar Serviço\r\n" + output, EventLogEntryType.FailureAudit, false);
+                    }
                     else
-                        Logger.AddLog("Erro ao Instalar Serviço\r\n" + output, EventLogEntryType.FailureAudit, false);
-                }
-                else
-                {
-                    if (process.ExitCode == 0)
-                        Logger.AddLog("Serviço Removido\r\n" + output, EventLogEntryType.SuccessAudit, false);
-                    else
-                        Logger.AddLog("Erro ao Remover o Serviço\r\n" + output, EventLogEntryType.FailureAudit, false);
+                    {
+                        if (process.ExitCode == 0)
+                            Logger.AddLog("Serviço Removido\r\n" + output, EventLogEntryType.SuccessAudit, false);
+                        else
+                            Logger.AddLog("Erro ao Remover o Serviço\r\n" + output, EventLogEntryType.FailureAudit, false);
+                    }
                 }
             }
             catch (Exception e)
@@ -77,6 +79,7 @@ namespace RemoteBio
             StartStop((ServiceController service) => {
                 if (service.Status != ServiceControllerStatus.Running)
                     service.Start();
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
 
                 if (service.Status == ServiceControllerStatus.Running)
                 {
@@ -91,6 +94,7 @@ namespace RemoteBio
             StartStop((ServiceController service) => {
                 if (service.Status == ServiceControllerStatus.Running)
                     service.Stop();
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
 
                 if (service.Status != ServiceControllerStatus.Running)
                 {

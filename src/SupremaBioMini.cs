@@ -25,7 +25,7 @@ namespace RemoteBio
         public override FingerprintImage CropFingerprint(FingerprintImage fpi)
         {
             LogFile.Info("CropFingerprint");
-            int _minX = -20;
+            int _minX = 20;
             int _maxX = 42;
             int _minY = 10;
             int _maxY = 0;
@@ -129,6 +129,10 @@ namespace RemoteBio
                 scanner.DetectCore = false;
                 scanner.UseSIF = false;
 
+                if (initStatus != UFS_STATUS.UFS_OK || scannerManager.Scanners.Count == 0)
+                {
+                    return;
+                }
                 LogFile.Info("BioMini ID: "+scannerManager.Scanners[0].ID);
                 var status = scanner.SetScanner(scannerManager.Scanners[0].ID);
 
@@ -138,6 +142,10 @@ namespace RemoteBio
                     LogFile.Info("Start CaptureSingleImage()");
                     var statusCap = scanner.CaptureSingleImage();
                     LogFile.Info("StatusCaptureSingleImage: " + statusCap.ToString());
+                    if (statusCap != UFS_STATUS.UFS_OK)
+                    {
+                        return;
+                    }
                     String filename = @"C:\ProgramData\BrileDex\BioUSB\Images\" + "sbmimage" + DateTime.Now.ToString(".yyyy.MM.dd.HH.mm.ss.fff").Replace(":", "") + ".bmp";
                     scanner.SaveCaptureImageBufferToBMP(filename);
                     LogFile.Info("Saved to file " + filename);

@@ -40,7 +40,7 @@ namespace RemoteBio
         public override FingerprintImage CropFingerprint(FingerprintImage fpi)
         {
             LogFile.Info("CropFingerprint");
-            int _minX = -20;
+            int _minX = 20;
             int _maxX = 42;
             int _minY = 10;
             int _maxY = 0;
@@ -109,26 +109,28 @@ namespace RemoteBio
                 var filename = @"C:\ProgramData\BrileDex\BioUSB\Images\" + "zkimage" + DateTime.Now.ToString(".yyyy.MM.dd.HH.mm.ss.fff").Replace(":", "") + ".bmp";
                 fp.SaveBitmap(filename);
 
-                var image = Image.FromFile(filename);
-                image.RotateFlip(RotateFlipType.RotateNoneFlipNone);
-                byte[] imgInvertida = null;
-
-                using (var bmp = new Bitmap(image))
+                using (var image = Image.FromFile(filename))
                 {
+                    image.RotateFlip(RotateFlipType.RotateNoneFlipNone);
+                    byte[] imgInvertida = null;
 
-                    imgInvertida = new byte[image.Width * image.Height];
-                    for (int y = 0; y < image.Height; y++)
+                    using (var bmp = new Bitmap(image))
                     {
-                        for (int x = 0; x < image.Width; x++)
+
+                        imgInvertida = new byte[image.Width * image.Height];
+                        for (int y = 0; y < image.Height; y++)
                         {
-                            imgInvertida[y * image.Width + x] = (byte)((bmp.GetPixel(x, y).R + bmp.GetPixel(x, y).G + bmp.GetPixel(x, y).B) / 3);
+                            for (int x = 0; x < image.Width; x++)
+                            {
+                                imgInvertida[y * image.Width + x] = (byte)((bmp.GetPixel(x, y).R + bmp.GetPixel(x, y).G + bmp.GetPixel(x, y).B) / 3);
+                            }
                         }
                     }
+
+
+                    imagemCapturada = imgInvertida;
+                    ReceiveImage(image.Width, image.Height, imagemCapturada);
                 }
-
-
-                imagemCapturada = imgInvertida;
-                ReceiveImage(image.Width, image.Height, imagemCapturada);
 
                 fp.ControlSensor(11, 1);
                 fp.ControlSensor(11, 0);

@@ -14,15 +14,15 @@ namespace RemoteBio.Tests
 
         /// <summary>
         /// The packet of the part of the image that Zk4500.CropFingerprint keeps: 10 rows less at the
-        /// top, 22 columns less, starting 20 pixels before each row.
+        /// top, 20 columns less at the left and 42 at the right.
         /// </summary>
         private static byte[] ZkCroppedPacket(Finger finger)
         {
-            int width = finger.Width - 22, height = finger.Height - 10;
+            int width = finger.Width - 62, height = finger.Height - 10;
             byte[] pixels = new byte[width * height];
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
-                    pixels[y * width + x] = finger.Pixels[(y + 10) * finger.Width + x - 20];
+                    pixels[y * width + x] = finger.Pixels[(y + 10) * finger.Width + x + 20];
             return Finger.Packet(width, height, pixels);
         }
 
