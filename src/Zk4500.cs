@@ -24,7 +24,7 @@ namespace RemoteBio
             IZKFPEngXEvents_OnImageReceivedEventHandler handler = ImageReceived;
             if (handler != null)
             {
-                ((IZKFPEngXEvents_Event)fp).OnImageReceived += handler;
+                fp.OnImageReceived += handler;
             }
         }
 
@@ -33,7 +33,7 @@ namespace RemoteBio
             IZKFPEngXEvents_OnCaptureEventHandler handler = Capture;
             if (handler != null)
             {
-                ((IZKFPEngXEvents_Event)fp).OnCapture += handler;
+                fp.OnCapture += handler;
             }
         }
 
@@ -150,8 +150,8 @@ namespace RemoteBio
                 return false;
             }
             // Hooked once, though the device is started for every capture.
-            ((IZKFPEngXEvents_Event)fp).OnImageReceived -= LocalOnImageReceived;
-            ((IZKFPEngXEvents_Event)fp).OnImageReceived += LocalOnImageReceived;
+            fp.OnImageReceived -= LocalOnImageReceived;
+            fp.OnImageReceived += LocalOnImageReceived;
             return true;
         }
 
