@@ -153,9 +153,9 @@ namespace RemoteBio
                             LogFile.Warn("BrileDex Bio device is not connected.");
                         }
                     }
-                    catch (Exception fex)
+                    catch (Exception bex)
                     {
-                        LogFile.Error(fex, "Error to connect to BrileDex device.");
+                        LogFile.Error(bex, "Error to connect to BrileDex device.");
                     }
 
                 }
@@ -238,9 +238,9 @@ namespace RemoteBio
                             captureDevice.Stop();
                         }
                     }
-                    catch (Exception such)
+                    catch (Exception ex)
                     {
-                        LogFile.Error(such, "Error: ");
+                        LogFile.Error(ex, "Error: ");
                         captureDevice.Stop();
                         Sessions.CloseSession(ID);
                     }
@@ -263,9 +263,9 @@ namespace RemoteBio
                             LogFile.Warn("BrileDex Bio device is not connected.");
                         }
                     }
-                    catch (Exception fex)
+                    catch (Exception bex)
                     {
-                        LogFile.Error(fex, "Error to connect to BrileDex device.");
+                        LogFile.Error(bex, "Error to connect to BrileDex device.");
                     }
 
                 }
@@ -298,9 +298,9 @@ namespace RemoteBio
                             Send(Newtonsoft.Json.JsonConvert.SerializeObject(obj));
                             captureDevice.Stop();
                         }
-                        catch (Exception such)
+                        catch (Exception ex)
                         {
-                            LogFile.Error(such, "Error: ");
+                            LogFile.Error(ex, "Error: ");
                             captureDevice.Stop();
                             Sessions.CloseSession(ID);
                         }
