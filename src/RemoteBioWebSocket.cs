@@ -295,7 +295,7 @@ namespace RemoteBio
                             obj.width = width;
                             obj.height = height;
                             obj.quality = quality;
-                            Send(Newtonsoft.Json.JsonConvert.SerializeObject(obj));
+                            Send(JsonConvert.SerializeObject(obj));
                             captureDevice.Stop();
                         }
                         catch (Exception ex)
@@ -321,7 +321,7 @@ namespace RemoteBio
                         obj.height = 0;
                         obj.quality = 0;
                         obj.score = score;
-                        Send(Newtonsoft.Json.JsonConvert.SerializeObject(obj));
+                        Send(JsonConvert.SerializeObject(obj));
                         captureDevice.Stop();
                         Sessions.CloseSession(ID);
 
@@ -379,7 +379,7 @@ namespace RemoteBio
                 if (!cdevice.DeviceInfo(out info))
                 {
                     cdevice.Stop();
-                    Send("error: "+"Falhar ao obter informações do iDBio");
+                    Send("error: Falhar ao obter informações do iDBio");
                     return;
                 }
 
