@@ -91,9 +91,7 @@ namespace RemoteBio
         protected override bool DeviceStart()
         {
             LogFile.Info("DeviceStart");
-            var i = AppDomain.GetCurrentThreadId();
-
-            LogFile.Info("ThreadId DeviceStart: " + i);
+            LogFile.Info("ThreadId DeviceStart: " + AppDomain.GetCurrentThreadId());
             return true;
         }
 
