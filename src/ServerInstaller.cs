@@ -103,14 +103,14 @@ namespace RemoteBio
             });
         }
 
-        private static void StartStop(Action<ServiceController> service)
+        private static void StartStop(Action<ServiceController> action)
         {
             LogFile.Info("StartStop");
             try
             {
                 using (ServiceController ctrl = new ServiceController("BioUSB"))
                 {
-                    service.Invoke(ctrl);
+                    action.Invoke(ctrl);
                 }
             }
             catch (Exception e)
